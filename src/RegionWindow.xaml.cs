@@ -32,6 +32,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using NorlaTro.Core;
 using NorlaTro.Utils;
 using PaddleOCRSharp;
 using Point = System.Windows.Point;
