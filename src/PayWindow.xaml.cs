@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using NorlaTro.Services;
 using Microsoft.Web.WebView2.Core;
 using System.Net.Http;
@@ -38,7 +40,7 @@ public partial class PayWindow : Window
     private static string GeneratePaymentUrl(int amount, string? openid, string memberType)
     {
         int cents = amount * 100;
-        return $"https://pay.example/erwem/pay/showpayHtml?amount={cents}&openid={Uri.EscapeDataString(openid ?? "")}&membertype={Uri.EscapeDataString(memberType)}";
+        return $"{SettingsStore.Load().PaymentBaseUrl.TrimEnd('/')}/erwem/pay/showpayHtml?amount={cents}&openid={Uri.EscapeDataString(openid ?? "")}&membertype={Uri.EscapeDataString(memberType)}";
     }
 
     private async void PayWindow_Loaded(object sender, RoutedEventArgs e)
