@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using NorlaTro.Services;
@@ -59,6 +60,22 @@ namespace NorlaTro.Tests
             string file = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME"), "settings.json", SearchOption.AllDirectories).Single();
             File.WriteAllText(file, "{ broken");
             Assert.Equal("system", SettingsStore.Load().Theme);
+        }
+
+        [Fact]
+        public void LoginData_MembershipComesFromTheStoredStrings()
+        {
+            var stored = JsonSerializer.Deserialize<LoginData>(
+                "{\"openid\":\"o1\",\"memberType\":\"Year\",\"enddate\":\"2030-01-02\",\"memberExpireTime\":\"\",\"islogin\":true}");
+            Assert.Equal((MemberType.Year, new DateTime(2030, 1, 2)), (stored.MemberType, stored.MemberExpireTime));
+            Assert.Equal(DateTime.MinValue, new LoginData().MemberExpireTime);
+
+            stored.MemberExpireTime = new DateTime(2031, 5, 6, 7, 8, 9);
+            stored.MemberType = MemberType.Month;
+            string json = JsonSerializer.Serialize(stored);
+            Assert.Contains("\"memberExpireTime\":\"2031-05-06 07:08:09\"", json);
+            Assert.Equal(MemberType.Month, JsonSerializer.Deserialize<LoginData>(json).MemberType);
+            Assert.Equal("年会员", LoginData.GetMemberTypeName(MemberType.Year));
         }
 
         [Fact]
