@@ -22,7 +22,8 @@ namespace NorlaTro.Core
     public class OcrDetectResult
     {
         public List<OcrTextRegion> Regions { get; set; } = new List<OcrTextRegion>();
-        public string Text { get; set; } = "";
+        /// <summary>按版面排成的多行文字</summary>
+        public string Text => OcrEngine.ToMultiLineText(Regions);
     }
 
     /// <summary>
@@ -159,7 +160,7 @@ namespace NorlaTro.Core
                         Box = Rectangle.FromLTRB(left, top, b.BoxPoints.Max(p => p.X), b.BoxPoints.Max(p => p.Y))
                     };
                 }).ToList();
-            return new OcrDetectResult { Regions = regions, Text = ToMultiLineText(regions) };
+            return new OcrDetectResult { Regions = regions };
         }
 
         private static float MeanScore(OcrDetectResult result) =>
