@@ -45,6 +45,17 @@ namespace NorlaTro.Tests
             return path;
         }
 
+        /// <summary>A 640x360 black clip with Chinese subtitles at the bottom, each shown from From to To seconds.</summary>
+        public static string MakeChineseVideo(string dir, string name, int seconds, params (string Text, int From, int To)[] cues)
+        {
+            string path = Path.Combine(dir, name);
+            string filter = string.Join(",", Array.ConvertAll(cues, c =>
+                $"drawtext=font='WenQuanYi Micro Hei':text='{c.Text}':fontcolor=white:fontsize=44:x=(w-tw)/2:y=h-90:enable='between(t,{c.From},{c.To})'"));
+            Run("ffmpeg", "-y", "-v", "error", "-f", "lavfi", "-i", $"color=c=black:s=640x360:d={seconds}",
+                "-vf", filter, "-pix_fmt", "yuv420p", path);
+            return path;
+        }
+
         /// <summary>The program looks for ffmpeg.exe and ffprobe.exe in ffmpeg/ beside itself.</summary>
         public static void LinkFfmpegBesideApp()
         {

@@ -59,6 +59,20 @@ namespace NorlaTro.Tests
         }
 
         [Fact]
+        public void SingleVideo_ReadsChineseSubtitlesWithTheirTimes()
+        {
+            string video = TestMedia.MakeChineseVideo(_dir, "zh.mp4", 4, ("你要去哪里", 0, 2), ("我去市场买菜", 2, 4));
+
+            _runner.StartFileTask("z1", video, 0.5);
+            WaitFor(() => _frames.Count > 0);
+            _runner.SetVideoRegion("z1", 0f, 0.5f, 1f, 0.5f);
+            WaitFor(() => _cancelled != null || _error != null);
+
+            Assert.Null(_error);
+            Assert.Equal(new[] { ("你要去哪里", 0.0), ("我去市场买菜", 2.0) }, _texts.Select(t => (t.Text, t.Start)).ToArray());
+        }
+
+        [Fact]
         public void Batch_SharesOneRegionAndReportsEachVideo()
         {
             string broken = Path.Combine(_dir, "a_broken.mp4");
