@@ -36,21 +36,24 @@ namespace NorlaTro.Tests
         /// <summary>A 640x360 clip of the given seconds: topText near the top, bottomText near the bottom.</summary>
         public static string MakeVideo(string dir, string name, string topText, string bottomText, int seconds = 3)
         {
-            string path = Path.Combine(dir, name);
             string filter = $"drawtext=text='{bottomText}':fontcolor=white:fontsize=44:x=(w-tw)/2:y=h-90";
             if (topText.Length > 0)
                 filter = $"drawtext=text='{topText}':fontcolor=white:fontsize=44:x=(w-tw)/2:y=40," + filter;
-            Run("ffmpeg", "-y", "-v", "error", "-f", "lavfi", "-i", $"color=c=black:s=640x360:d={seconds}",
-                "-vf", filter, "-pix_fmt", "yuv420p", path);
-            return path;
+            return MakeClip(dir, name, seconds, filter);
         }
 
         /// <summary>A 640x360 black clip with Chinese subtitles at the bottom, each shown from From to To seconds.</summary>
         public static string MakeChineseVideo(string dir, string name, int seconds, params (string Text, int From, int To)[] cues)
         {
-            string path = Path.Combine(dir, name);
             string filter = string.Join(",", Array.ConvertAll(cues, c =>
                 $"drawtext=font='WenQuanYi Micro Hei':text='{c.Text}':fontcolor=white:fontsize=44:x=(w-tw)/2:y=h-90:enable='between(t,{c.From},{c.To})'"));
+            return MakeClip(dir, name, seconds, filter);
+        }
+
+        /// <summary>A 640x360 black clip of the given seconds with the ffmpeg video filter applied.</summary>
+        private static string MakeClip(string dir, string name, int seconds, string filter)
+        {
+            string path = Path.Combine(dir, name);
             Run("ffmpeg", "-y", "-v", "error", "-f", "lavfi", "-i", $"color=c=black:s=640x360:d={seconds}",
                 "-vf", filter, "-pix_fmt", "yuv420p", path);
             return path;
