@@ -668,7 +668,7 @@ public class RecognitionTaskRunner
                 if (itemIndex < 0)
                     OnProgress?.Invoke(taskId, processed, total);
                 else
-                    OnItemProgress?.Invoke(taskId, itemIndex + 1, itemTotal, processed, total);
+                    OnItemProgress?.Invoke(taskId, itemIndex, itemTotal, processed, total);
 
                 // A progress note goes out about every fifth of the total, for example every 24
                 // frames when the total is 122. The Max(1) avoids modulo by zero when the total is

@@ -15,6 +15,7 @@ namespace NorlaTro.Tests
         private readonly ConcurrentQueue<(int Item, string Text, double Start)> _texts = new();
         private readonly ConcurrentQueue<List<string>> _frames = new();
         private readonly ConcurrentQueue<(int Index, string State)> _items = new();
+        private readonly ConcurrentQueue<int> _progressItems = new();
         private readonly string _dir = TestMedia.TempDir("video");
         private bool? _cancelled;
         private string _error;
@@ -26,6 +27,7 @@ namespace NorlaTro.Tests
             _runner.OnItemText += (_, item, text, start) => _texts.Enqueue((item, text, start));
             _runner.OnFramesReady += (_, paths) => _frames.Enqueue(paths);
             _runner.OnItemState += (_, index, state, _) => _items.Enqueue((index, state));
+            _runner.OnItemProgress += (_, index, _, _, _) => _progressItems.Enqueue(index);
             _runner.OnDone += (_, cancelled, _) => _cancelled = cancelled;
             _runner.OnError += (_, message) => _error = message;
         }
@@ -87,6 +89,7 @@ namespace NorlaTro.Tests
             Assert.False(_cancelled);
             Assert.Equal(new[] { (0, "running"), (0, "error"), (1, "running"), (1, "done") }, _items.ToArray());
             Assert.Equal(new[] { (1, "SECOND VIDEO") }, _texts.Select(t => (t.Item, t.Text)).ToArray());
+            Assert.Equal(new[] { 1 }, _progressItems.Distinct().ToArray());
         }
 
         [Fact]
