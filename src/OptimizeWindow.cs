@@ -768,8 +768,8 @@ namespace NorlaTro
                     continue;
 
                 // 处理混杂文本：
-                // 移除前面不紧跟中文、后面不紧跟中文或百分号的数字
-                var regex = Regex.Replace(line, @"(?<![\u4e00-\u9fa5])\d+(?![\u4e00-\u9fa5%％])", "");
+                // 移除前面不紧跟中文、后面不紧跟中文或百分号的数字（整段数字一起判断，不拆开）
+                var regex = Regex.Replace(line, @"(?<![\u4e00-\u9fa5\d])\d+(?![\u4e00-\u9fa5%％\d])", "");
 
                 // Empty and whitespace-only lines also end up here and are dropped. Kept lines are
                 // not trimmed, so removing a number can leave double spaces, as "abc 42 xyz"
@@ -1046,8 +1046,8 @@ namespace NorlaTro
             text = Regex.Replace(text, @"\d+", match =>
             {
                 var num = match.Value;
-                // A lone zero is handled separately, because the loop below emits nothing for zero
-                // digits.
+                // A lone zero is handled separately, because the loop below emits nothing for a run
+                // made only of zeros.
                 if (num == "0")
                     return digits[0];
 
@@ -1075,11 +1075,22 @@ namespace NorlaTro
                         result += digits[digit] + units[len - i - 1];
                         flag = false;
                     }
+                    else if (len - i - 1 == 4 && result != "" && !result.EndsWith("亿"))
+                    {
+                        // A zero in the 万 place still closes a nonzero 万 section, so
+                        // "100000" becomes "十万" and "1000000" becomes "一百万".
+                        result += units[4];
+                        flag = false;
+                    }
                     else
                     {
                         flag = true;
                     }
                 }
+
+                // A run of zeros only, such as the "00" of "12:00", also becomes one "零".
+                if (result == "")
+                    return digits[0];
 
                 // 处理特殊情况：一十开头的数字
                 if (result.StartsWith("一十"))
