@@ -113,9 +113,9 @@ namespace NorlaTro
         private bool _isInitializingOCR = false; // 防止重复初始化OCR引擎
         private TaskCompletionSource<bool> _ocrInitTask = null; // OCR初始化任务
         /// <summary>
-        /// The most recent frame that was not skipped. It is also the bitmap handed to OCR, and it
-        /// is owned by this field under _frameLock, so only the lock holder may dispose or replace
-        /// it.
+        /// A copy of the most recent frame that was not skipped; OCR reads the capture itself. The
+        /// copy is owned by this field under _frameLock, so only the lock holder may dispose or
+        /// replace it.
         /// </summary>
         private Bitmap _lastFrameBitmap = null;
         private DateTime _lastFrameTime = DateTime.MinValue;
@@ -838,9 +838,9 @@ namespace NorlaTro
                     if (!shouldSkipFrame)
                     {
                         _lastFrameBitmap?.Dispose();
-                        // The field now owns currentBitmap, so this method must not dispose it on
-                        // the success path.
-                        _lastFrameBitmap = currentBitmap;
+                        // The field keeps its own copy, so the UI thread may dispose it while OCR
+                        // still reads currentBitmap.
+                        _lastFrameBitmap = new Bitmap(currentBitmap);
                         _lastFrameTime = DateTime.Now;
                     }
                 }
@@ -851,8 +851,8 @@ namespace NorlaTro
                     return;
                 }
 
-                // OCR reads the bitmap that is now _lastFrameBitmap.
                 OCRResult ocrResult = _ocrEngine.DetectText(currentBitmap);
+                currentBitmap.Dispose();
 
                 if (_isClosing)
                 {
@@ -951,9 +951,8 @@ namespace NorlaTro
             }
             catch
             {
-                // The bitmap is disposed here only if it was not handed to _lastFrameBitmap,
-                // because the field owns that one; the exception is then rethrown to the logging
-                // handler below.
+                // The capture is never the field's bitmap, so it is disposed here; the exception is
+                // then rethrown to the logging handler below.
                 lock (_frameLock)
                 {
                     if (currentBitmap != _lastFrameBitmap)

@@ -593,12 +593,14 @@ namespace NorlaTro.Core
                     string before = result.Substring(0, wordStart);
                     string after = result.Substring(wordEnd);
                     
-                    // 单词不在文本首尾时，保留一个空格
-                    string splitter = (wordStart > 0 && wordEnd < result.Length) ? " " : "";
+                    // 单词不在文本首尾、且前后原本有空格时，保留一个空格
+                    string splitter = (wordStart > 0 && wordEnd < result.Length
+                        && (wordStart < match.Index || wordEnd > match.Index + match.Length)) ? " " : "";
                     
                     // Surrounding spaces are consumed with the word. An interior removal leaves
-                    // exactly one space, a removal at either end leaves none, and the final Trim
-                    // handles the rest.
+                    // exactly one space where the word had spaces beside it and none where it sat
+                    // directly between two characters; a removal at either end leaves none, and
+                    // the final Trim handles the rest.
                     result = before + splitter + after;
                 }
             }

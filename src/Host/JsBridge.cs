@@ -618,7 +618,7 @@ namespace NorlaTro.Host
                 ["type"] = "task.picked",
                 ["purpose"] = purpose,
                 ["filePaths"] = new JArray(validPaths),
-                ["skipped"] = 0
+                ["skipped"] = ok ? dlg.FileNames.Length - validPaths.Count : 0
             };
             if (validPaths.Count == 1) payload["filePath"] = validPaths[0];
             PostToJs(payload);
