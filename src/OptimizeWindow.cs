@@ -1046,11 +1046,6 @@ namespace NorlaTro
             text = Regex.Replace(text, @"\d+", match =>
             {
                 var num = match.Value;
-                // A lone zero is handled separately, because the loop below emits nothing for a run
-                // made only of zeros.
-                if (num == "0")
-                    return digits[0];
-
                 var result = "";
                 var len = num.Length;
                 var flag = false;
@@ -1088,7 +1083,8 @@ namespace NorlaTro
                     }
                 }
 
-                // A run of zeros only, such as the "00" of "12:00", also becomes one "零".
+                // The loop emits nothing for a lone zero or a run made only of zeros, such as the
+                // "00" of "12:00", so that becomes one "零".
                 if (result == "")
                     return digits[0];
 

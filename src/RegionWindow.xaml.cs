@@ -953,13 +953,7 @@ namespace NorlaTro
             {
                 // The capture is never the field's bitmap, so it is disposed here; the exception is
                 // then rethrown to the logging handler below.
-                lock (_frameLock)
-                {
-                    if (currentBitmap != _lastFrameBitmap)
-                    {
-                        currentBitmap?.Dispose();
-                    }
-                }
+                currentBitmap?.Dispose();
                 throw;
             }
             }
