@@ -5,7 +5,6 @@
  * title bar drags the window, and its button closes it.
  */
 using System;
-using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;

@@ -7,16 +7,7 @@ using System.ComponentModel;
 using System.IO;
 using Microsoft.Web.WebView2.Core;
 using NorlaTro.Host;
-using PaddleOCRSharp;
-using System.Runtime.InteropServices.ComTypes;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
-using NorlaTro.Controls;
-using NorlaTro.Utils;
-using WinForms = System.Windows.Forms;
 
 namespace NorlaTro
 {

@@ -2,11 +2,8 @@ using System;
 using System.Threading;
 using NorlaTro.Services;
 using Microsoft.Web.WebView2.Core;
-using System.Net.Http;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 

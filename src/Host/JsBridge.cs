@@ -389,7 +389,7 @@ namespace NorlaTro.Host
 
         private void HandleLogin()
         {
-            _webView.Dispatcher.BeginInvoke((Action)(() =>
+            _webView.Dispatcher.BeginInvoke(() =>
             {
                 WeChatLoginWindow win = new WeChatLoginWindow
                 {
@@ -398,7 +398,7 @@ namespace NorlaTro.Host
                 win.ShowDialog();
                 PushAuthStatus();
                 HeartbeatService.StartIfNeeded();
-            }));
+            });
         }
 
         private void HandleLogout()
@@ -424,7 +424,7 @@ namespace NorlaTro.Host
                 return;
             }
 
-            _webView.Dispatcher.BeginInvoke((Action)(() =>
+            _webView.Dispatcher.BeginInvoke(() =>
             {
                 LoginData login = LoginDataStore.GetLoginData();
                 if (login == null || string.IsNullOrEmpty(login.Openid))
@@ -473,7 +473,7 @@ namespace NorlaTro.Host
                     ["cancelled"] = true,
                     ["message"] = win.IsUserCancelled ? "已取消支付" : "支付未完成"
                 });
-            }));
+            });
         }
 
         private void ApplyMembership(LoginData login, DateTime expire)
@@ -943,7 +943,7 @@ namespace NorlaTro.Host
             {
                 IntPtr handle = new WindowInteropHelper(win).Handle;
                 ReleaseCapture();
-                SendMessage(handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+                SendMessage(handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
             }
             catch (Exception) { }
         }
@@ -951,7 +951,7 @@ namespace NorlaTro.Host
         private void CloseWindow()
         {
             // 异步关闭窗口，关闭失败时退出应用
-            _webView.Dispatcher.BeginInvoke((Action)(() =>
+            _webView.Dispatcher.BeginInvoke(() =>
             {
                 try
                 {
@@ -966,7 +966,7 @@ namespace NorlaTro.Host
                     try { Application.Current?.Shutdown(); }
                     catch { Environment.Exit(0); }
                 }
-            }));
+            });
         }
 
         public void NotifyWindowState(bool maximized) =>
