@@ -20,7 +20,7 @@ using System.Text.RegularExpressions;
 namespace NorlaTro
 {
     /// <summary>
-    /// 文本优化战略窗口
+    /// 文本优化策略窗口
     /// </summary>
     public class OptimizeWindow : Window
     {
@@ -769,14 +769,14 @@ namespace NorlaTro
 
                 // 处理混杂文本：
                 // 移除前面不紧跟中文、后面不紧跟中文或百分号的数字（整段数字一起判断，不拆开）
-                var regex = Regex.Replace(line, @"(?<![\u4e00-\u9fa5\d])\d+(?![\u4e00-\u9fa5%％\d])", "");
+                var processedLine = Regex.Replace(line, @"(?<![\u4e00-\u9fa5\d])\d+(?![\u4e00-\u9fa5%％\d])", "");
 
                 // Empty and whitespace-only lines also end up here and are dropped. Kept lines are
                 // not trimmed, so removing a number can leave double spaces, as "abc 42 xyz"
                 // becomes "abc  xyz".
-                if (!string.IsNullOrWhiteSpace(regex))
+                if (!string.IsNullOrWhiteSpace(processedLine))
                 {
-                    result.Add(regex);
+                    result.Add(processedLine);
                 }
             }
 
@@ -1048,14 +1048,14 @@ namespace NorlaTro
                 var num = match.Value;
                 var result = "";
                 var len = num.Length;
-                var flag = false;
+                var zeroPending = false;
 
                 // 超出可转换位数的数字保持原样
                 if (len > units.Length)
                     return num;
 
-                // Trace "105": digit 1 at i=0 gives "一百", the 0 sets flag, and the 5 then adds "零"
-                // and "五", giving "一百零五".
+                // Trace "105": digit 1 at i=0 gives "一百", the 0 sets zeroPending, and the 5 then
+                // adds "零" and "五", giving "一百零五".
                 for (int i = 0; i < len; i++)
                 {
                     var digit = (int)char.GetNumericValue(num[i]);
@@ -1063,23 +1063,23 @@ namespace NorlaTro
                     {
                         // Several zeros in a row add just one "零", and trailing zeros add none, so
                         // "15000" becomes "一万五千".
-                        if (flag && i > 0)
+                        if (zeroPending && i > 0)
                             result += digits[0];
-                        // The flag is reset after each nonzero digit, so only zeros right before
+                        // zeroPending is reset after each nonzero digit, so only zeros right before
                         // this digit trigger a "零".
                         result += digits[digit] + units[len - i - 1];
-                        flag = false;
+                        zeroPending = false;
                     }
                     else if (len - i - 1 == 4 && result != "" && !result.EndsWith("亿"))
                     {
                         // A zero in the 万 place still closes a nonzero 万 section, so
                         // "100000" becomes "十万" and "1000000" becomes "一百万".
                         result += units[4];
-                        flag = false;
+                        zeroPending = false;
                     }
                     else
                     {
-                        flag = true;
+                        zeroPending = true;
                     }
                 }
 

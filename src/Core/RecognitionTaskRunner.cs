@@ -187,8 +187,8 @@ public class RecognitionTaskRunner
                                 // 屏幕模式是字幕类：一帧里的多行拼成一条，交给稳定化整体提交
                                 string combined = string.Join(" ",
                                     lines.Select(t => (t ?? "").Trim()).Where(t => t.Length > 0));
-                                if (stabilizer.TryCommit(combined, capturedAt, out var sitem, out var ts))
-                                    OnText?.Invoke(taskId, sitem, ts);
+                                if (stabilizer.TryCommit(combined, capturedAt, out var line, out var ts))
+                                    OnText?.Invoke(taskId, line, ts);
                             }
                         }
                     }

@@ -248,8 +248,8 @@ namespace NorlaTro.Host
                         HandleUpdateOpen(msg.Value<string>("url") ?? "");
                         break;
                     case "window.minimize":
-                        Window w1 = Window.GetWindow(_webView);
-                        if (w1 != null) w1.WindowState = WindowState.Minimized;
+                        Window window = Window.GetWindow(_webView);
+                        if (window != null) window.WindowState = WindowState.Minimized;
                         break;
                     case "window.toggleMaximize":
                         ToggleMaximize();
