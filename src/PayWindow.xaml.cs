@@ -45,7 +45,7 @@ public partial class PayWindow : Window
         StartTimeoutTimer();
         try
         {
-            // ✅ 使用 App 的共享 WebView2 环境
+            // 使用 App 的共享 WebView2 环境
             var env = await App.GetWebViewEnvironmentAsync();
             await webView.EnsureCoreWebView2Async(env);
             webView.CoreWebView2.Settings.AreDevToolsEnabled = false;

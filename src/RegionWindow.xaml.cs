@@ -903,7 +903,7 @@ namespace NorlaTro
                         // The list and the events are handled on the UI thread, so
                         // _recognizedTexts is only ever touched there, and callbacks run in the
                         // order they were queued.
-                        base.Dispatcher.BeginInvoke(new Action(() =>
+                        Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (_isClosing)
                             {
@@ -967,7 +967,7 @@ namespace NorlaTro
                 // thread, but only while recognition is still on.
                 if (ex.Message.Contains("PaddleOCR") || ex.Message.Contains("DetectText"))
                 {
-                    base.Dispatcher.BeginInvoke(new Action(() =>
+                    Dispatcher.BeginInvoke(new Action(() =>
                     {
                         if (_isRecognizing && _ocrEngine != null)
                         {

@@ -21,8 +21,7 @@ namespace NorlaTro
             txtSubtitle.Text = $"当前版本: v{UpdateChecker.GetCurrentVersion()}";
 
             // 更新内容(换行编码\n)
-            string changelogText = string.IsNullOrEmpty(versionInfo.Changelog) ? "暂无更新说明" : versionInfo.Changelog.Replace("\\n", "\n");
-            txtChangelog.Text = changelogText;
+            txtChangelog.Text = string.IsNullOrEmpty(versionInfo.Changelog) ? "暂无更新说明" : versionInfo.Changelog.Replace("\\n", "\n");
         }
 
         private void btnUpdate_Click(object sender, RoutedEventArgs e)
